@@ -68,7 +68,8 @@ namespace DataUtils
         {
             
             Sha512Digest sha512 = new Sha512Digest();
-            sha512.BlockUpdate(Encoding.UTF8.GetBytes(str), 0, str.Length);
+            byte[] bin = Encoding.UTF8.GetBytes(str);
+            sha512.BlockUpdate(bin, 0, bin.Length);
             byte[] result = new byte[sha512.GetDigestSize()];
             sha512.DoFinal(result, 0);
             return GetHex(result);
