@@ -49,9 +49,14 @@ namespace Security.Tests
             this.keys = keys;
         }
 
+        private X509Certificate LoadCert(DateTime begin, DateTime end)
+        {
+            return (X509Certificate)cd.LoadDataPem(keys.MakeCert(begin, end));
+        }
+
         private X509Certificate ValidCert()
         {
-            return (X509Certificate)cd.LoadDataPem(keys.MakeCert(DateTime.Now.AddDays(-1), DateTime.Now.AddDays(30)));
+            return LoadCert(DateTime.Now.AddDays(-1), DateTime.Now.AddDays(30));
         }
 
         [Fact]
@@ -149,7 +154,7 @@ namespace Security.Tests
         {
             DateTime begin = DateTime.Parse(DateTime.Now.AddDays(-1).ToString());
             DateTime end = DateTime.Parse(DateTime.Now.AddDays(30).ToString());
-            X509Certificate cert = (X509Certificate)cd.LoadDataPem(keys.MakeCert(begin, end));
+            X509Certificate cert = LoadCert(begin, end);
             Assert.Equal("CN=Тест Root", cert.SubjectDN.ToString());
             Assert.Equal(cert.SubjectDN, cert.IssuerDN);
             Assert.Equal(begin.ToUniversalTime(), cert.NotBefore);
@@ -191,9 +196,9 @@ namespace Security.Tests
         public void CheckDateTimeCertificate()
         {
             Assert.Equal("", cd.CheckDateTimeCertificate(ValidCert()));
-            X509Certificate expired = (X509Certificate)cd.LoadDataPem(keys.MakeCert(DateTime.Now.AddDays(-10), DateTime.Now.AddDays(-1)));
+            X509Certificate expired = LoadCert(DateTime.Now.AddDays(-10), DateTime.Now.AddDays(-1));
             Assert.NotEqual("", cd.CheckDateTimeCertificate(expired));
-            X509Certificate future = (X509Certificate)cd.LoadDataPem(keys.MakeCert(DateTime.Now.AddDays(1), DateTime.Now.AddDays(10)));
+            X509Certificate future = LoadCert(DateTime.Now.AddDays(1), DateTime.Now.AddDays(10));
             Assert.NotEqual("", cd.CheckDateTimeCertificate(future));
         }
 
