@@ -106,10 +106,7 @@ namespace Security.Tests
             Assert.Equal(32, key.Length);
             Assert.NotEqual(key, cd.GenKeyAES());
             byte[] data = Encoding.UTF8.GetBytes("данные для шифрования");
-            byte[] back = cd.AESDecrypt(cd.AESEncrypt(data, key), key);
-            Assert.Equal(0, back.Length % 16);
-            Assert.Equal(data, new ArraySegment<byte>(back, 0, data.Length));
-            Assert.All(new ArraySegment<byte>(back, data.Length, back.Length - data.Length), b => Assert.Equal(0, b));
+            Assert.Equal(data, cd.AESDecrypt(cd.AESEncrypt(data, key), key));
 
             byte[] fixedKey = new byte[32];
             byte[] wrongKey = new byte[32];

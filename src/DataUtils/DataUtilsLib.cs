@@ -144,13 +144,14 @@ namespace DataUtils
             int length = cipher.ProcessBytes(bin, 0, bin.Length, outBytes, 0);
             try
             {
-                cipher.DoFinal(outBytes, length);
+                length += cipher.DoFinal(outBytes, length);
             }
             catch (Exception e)
             {
                 error = e.Message;
                 return null;
             }
+            Array.Resize(ref outBytes, length);
             return outBytes;
         }
 
