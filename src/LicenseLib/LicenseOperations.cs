@@ -35,17 +35,17 @@ namespace LicenseLib
         private static string ReadString(MemoryStream stream)
         {
             int len = ReadInt(stream);
-            byte[] hz = new byte[len];
-            stream.Read(hz, 0, len);
-            return System.Text.Encoding.ASCII.GetString(hz);
+            byte[] buf = new byte[len];
+            stream.Read(buf, 0, len);
+            return System.Text.Encoding.ASCII.GetString(buf);
         }
 
         private static byte[] ReadBytes(MemoryStream stream)
         {
             int len = ReadInt(stream);
-            byte[] hz = new byte[len];
-            stream.Read(hz, 0, len);
-            return hz;
+            byte[] buf = new byte[len];
+            stream.Read(buf, 0, len);
+            return buf;
         }
 
         private static void LoadData()
