@@ -264,18 +264,17 @@ namespace DataUtils
         public string GenHashPassword(byte[] salt, int iteration, string pass)
         {                        
             byte[] bin = Encoding.UTF8.GetBytes(pass);
-            byte[] batch1 = new byte[salt.Length + bin.Length];
-            System.Array.Copy(salt, batch1, salt.Length);
-            System.Array.Copy(bin, 0, batch1, salt.Length, bin.Length);
-            string batch = GetHash256(batch1);
-            int count = iteration;
-            for (int i = 0; i < count; i++)
+            byte[] saltPass = new byte[salt.Length + bin.Length];
+            System.Array.Copy(salt, saltPass, salt.Length);
+            System.Array.Copy(bin, 0, saltPass, salt.Length, bin.Length);
+            string batch = GetHash256(saltPass);
+            for (int i = 0; i < iteration; i++)
             {
-                byte[] batch3 = new byte[salt.Length + batch.Length];
-                byte[] bin1 = Encoding.ASCII.GetBytes(batch);
-                System.Array.Copy(salt, batch3, salt.Length);
-                System.Array.Copy(bin1, 0, batch3, salt.Length, bin1.Length);
-                batch = GetHash256(batch3);
+                byte[] saltBatch = new byte[salt.Length + batch.Length];
+                byte[] batchBin = Encoding.ASCII.GetBytes(batch);
+                System.Array.Copy(salt, saltBatch, salt.Length);
+                System.Array.Copy(batchBin, 0, saltBatch, salt.Length, batchBin.Length);
+                batch = GetHash256(saltBatch);
             }
             return batch;
         }
