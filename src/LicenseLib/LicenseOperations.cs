@@ -146,7 +146,7 @@ namespace LicenseLib
                 MemoryStream ms2 = new MemoryStream(File.ReadAllBytes(path));                
                 string Pass = ReadString(ms2); //ключ для AES зашифрованный открытым ключом
                 byte[] Data = ReadBytes(ms2); //данные зашифрованные AES
-                byte[] AESKey = Convert.FromBase64String(cd.DecryptDataPublicKey((Org.BouncyCastle.X509.X509Certificate)cd.LoadDataPem(PublicKey), Pass));
+                byte[] AESKey = Convert.FromBase64String(cd.DecryptDataPublicKey(cert, Pass));
                 byte[] DeCryptData = cd.AESDecrypt(Data, AESKey);
                 MemoryStream ms = new MemoryStream(DeCryptData);
                 byte[] MainData = ReadBytes(ms);
