@@ -144,9 +144,9 @@ namespace LicenseLib
 
                 Org.BouncyCastle.X509.X509Certificate cert = (Org.BouncyCastle.X509.X509Certificate)cd.LoadDataPem(PublicKey);
                 MemoryStream ms2 = new MemoryStream(File.ReadAllBytes(path));                
-                string Pass = ReadString(ms2); //ключ для AES зашифрованный открытым ключом
+                string KeyBin = ReadString(ms2); //ключ для AES зашифрованный открытым ключом
                 byte[] Data = ReadBytes(ms2); //данные зашифрованные AES
-                byte[] AESKey = Convert.FromBase64String(cd.DecryptDataPublicKey(cert, Pass));
+                byte[] AESKey = Convert.FromBase64String(cd.DecryptDataPublicKey(cert, KeyBin));
                 byte[] DeCryptData = cd.AESDecrypt(Data, AESKey);
                 MemoryStream ms = new MemoryStream(DeCryptData);
                 byte[] MainData = ReadBytes(ms);
